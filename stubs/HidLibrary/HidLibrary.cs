@@ -40,7 +40,7 @@ namespace HidLibrary
             ProductId = productId;
         }
 
-        public bool PluggedIn
+        internal bool PluggedIn
         {
             get { lock (HidDevices.plugged) return HidDevices.plugged.Contains(this); }
         }
