@@ -68,8 +68,9 @@ namespace LCPLibrary
 
         public void Dispose()
         {
-            //exit by destroying the reader
-            _device.Dispose();
+            //exit by stopping reconnects and destroying the reader
+            ConnectTimer.Enabled = false;
+            _device?.Dispose();
         }
 
         int Get_Value(byte param)
@@ -162,6 +163,7 @@ namespace LCPLibrary
                 data[2] = parameter;  //start address
                 data[3] = value; //first byte
                 _device.Write(data);
+                _device.MonitorDeviceEvents = true;  //monitor again, so that a removal is seen
             }
         }
 

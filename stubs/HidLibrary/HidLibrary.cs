@@ -79,9 +79,12 @@ namespace HidLibrary
             unit.Unplugged += OnUnplugged;
         }
 
+        //the handle dies with the plug; Removed is raised only while device events are monitored
         void OnUnplugged()
         {
-            Removed?.Invoke();
+            open = false;
+            if (MonitorDeviceEvents)
+                Removed?.Invoke();
         }
 
         public bool Write(byte[] data)

@@ -77,6 +77,7 @@ namespace LCPLibrary.Tests
         public void Removal_DropsTheUnit_AndReconnectsWhenItIsBack()
         {
             Assert.True(Connect(5));
+            lcp.Set_Filter(1);  //the unit goes just after a Set
             unit.Unplug();
             Assert.False(lcp.IsConnected());
             Assert.Equal(-1000000, lcp.Get_Y());
@@ -86,8 +87,17 @@ namespace LCPLibrary.Tests
         }
 
         [Fact]
-        public void Dispose_ClosesTheHandle()
+        public void Dispose_StopsReconnecting_AndClosesTheHandle()
         {
+            Assert.False(lcp.Initialise(Vid, 7));
+            lcp.Dispose();
+            unit = new LcpUnit(Vid, 7);
+            unit.PlugIn();
+            Thread.Sleep(1500);
+            Assert.False(lcp.IsConnected());
+            unit.Unplug();
+
+            lcp = new LCPDevice();
             Assert.True(Connect(6));
             lcp.Dispose();
             Assert.Equal(0, lcp.Get_X());
